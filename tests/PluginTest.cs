@@ -6,6 +6,8 @@ using System.Reflection;
 using BepInEx;
 using Dravirix;
 using Sodalite.Api;
+using UnityEngine;
+using Valve.VR;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,11 +35,25 @@ public abstract class PluginTest : IDisposable
         get { return Scene.Buttons[0].Text; }
     }
 
-    // Writes the config file before the plug-in binds it.
-    protected void WriteConfig(string text)
+    // Writes the config file, one line a string, with a write time the plug-in has not seen.
+    protected void WriteConfig(params string[] lines)
     {
         Directory.CreateDirectory(_folder);
-        File.WriteAllText(ConfigFile, text);
+        File.WriteAllLines(ConfigFile, lines);
+        File.SetLastWriteTimeUtc(ConfigFile, DateTime.UtcNow.AddMinutes(1));
+    }
+
+    protected Transform Origin(int hand)
+    {
+        return Scene.Movement.Hands[hand].GetComponent<SteamVR_Behaviour_Pose>().origin;
+    }
+
+    protected void Press(string button, int times = 1)
+    {
+        for (int i = 0; i < times; i++)
+        {
+            Assert.True(Scene.Press(button));
+        }
     }
 
     protected Scene Load(float eyeHeight = 1.6f, float? ceilingHeight = null)
@@ -51,6 +67,9 @@ public abstract class PluginTest : IDisposable
     {
         if (Scene != null)
         {
+            // The body goes away for a frame, so the rig forgets it, then the plug-in unloads.
+            FistVR.GM.CurrentPlayerBody = null;
+            Scene.Plugin.SendMessage("Update");
             UnityEngine.Object.Destroy(Scene.Plugin);
             if (Scene.Ceiling != null)
             {

@@ -138,32 +138,38 @@ public class JobTests : PluginTest
     }
 
     [Fact]
-    public void SettingsAreAppliedFromAChangedEntryAndFromAnEditedFile()
+    public void SettingsAreAppliedFromAnEditedFileAndFromAChangedEntry()
     {
         Load();
-        Press("Increase");
-        Scene.Pass(1f);
-
-        // A changed entry is applied on the next frame.
-        var step = (ConfigEntry<float>)typeof(QuickHeightAdjustment)
-            .GetField("_stepMeters", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        step.Value = 0.3f;
-        Scene.Pass(1f / 60f);
-        Press("Increase");
-        Scene.Pass(1f);
-        Assert.Equal(2.1f, Scene.EyeHeight, 3);
+        Scene.Pass(0.1f);
 
         // An edit of the file is read at the next poll, once a second.
         WriteConfig("[General]", "Enabled = false");
         Scene.Pass(1.1f);
         Assert.Equal("Height OFF", Readout);
-        Assert.Equal(1.6f, Scene.EyeHeight, 3);
-        Assert.Same(Scene.Body.transform, Scene.Eye.transform.parent);
 
-        // Presses are ignored while off.
+        // Presses are ignored while off; a changed entry is applied on the next frame.
+        Press("Increase");
+        Entry<bool>("_enabled").Value = true;
+        Entry<float>("_stepMeters").Value = 0.3f;
+        Scene.Pass(1f / 60f);
+        Assert.Equal("Height 1.60m", Readout);
         Press("Increase");
         Scene.Pass(1f);
+        Assert.Equal(1.9f, Scene.EyeHeight, 3);
+
+        // Off eases the eye back to the real height.
+        Entry<bool>("_enabled").Value = false;
+        Scene.Pass(1f);
         Assert.Equal(1.6f, Scene.EyeHeight, 3);
+        Assert.Same(Scene.Body.transform, Scene.Eye.transform.parent);
+        Assert.Equal("Height OFF", Readout);
+    }
+
+    private static ConfigEntry<T> Entry<T>(string field)
+    {
+        return (ConfigEntry<T>)typeof(QuickHeightAdjustment)
+            .GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
     }
 
     [Theory]

@@ -68,7 +68,7 @@ public class JobTests : PluginTest
         Load();
         Scene.Pass(0.1f);
         Assert.Equal("Height --", Readout);
-        Press("Height");
+        WristMenuAPI.Show();
         Assert.Equal("Height 1.60m", Readout);
 
         Press("Increase");

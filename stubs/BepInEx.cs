@@ -23,12 +23,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; private set; }
         public string Name { get; private set; }
-        public string Version { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -37,7 +35,6 @@ namespace BepInEx
         public enum DependencyFlags
         {
             HardDependency = 1,
-            SoftDependency = 2,
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags)

@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using BepInEx.Configuration;
@@ -137,11 +138,7 @@ namespace BepInEx.Configuration
         {
             var entry = new ConfigEntry<T>(this, section, key, description);
             entry.BoxedValue = defaultValue;
-            string text;
-            if (_fileValues.TryGetValue(section + "\n" + key, out text))
-            {
-                entry.SetSerializedValue(text);
-            }
+            TakeFileValue(entry);
             _entries.Add(entry);
             Save();
             return entry;
@@ -153,42 +150,36 @@ namespace BepInEx.Configuration
             _fileValues = ReadFile();
             foreach (var entry in _entries)
             {
-                string text;
-                if (_fileValues.TryGetValue(entry.Section + "\n" + entry.Key, out text))
-                {
-                    entry.SetSerializedValue(text);
-                }
+                TakeFileValue(entry);
+            }
+        }
+
+        private void TakeFileValue(ConfigEntryBase entry)
+        {
+            string text;
+            if (_fileValues.TryGetValue(entry.Section + "\n" + entry.Key, out text))
+            {
+                entry.SetSerializedValue(text);
             }
         }
 
         private void Save()
         {
             var text = new StringBuilder();
-            var sections = new List<string>();
-            foreach (var entry in _entries)
+            foreach (var section in _entries.GroupBy(entry => entry.Section))
             {
-                if (!sections.Contains(entry.Section))
+                text.Append('[').Append(section.Key).Append("]\n");
+                foreach (var entry in section)
                 {
-                    sections.Add(entry.Section);
-                }
-            }
-            foreach (var section in sections)
-            {
-                text.Append('[').Append(section).Append("]\n");
-                foreach (var entry in _entries)
-                {
-                    if (entry.Section == section)
-                    {
-                        text.Append("# ").Append(entry.Description.Description).Append('\n');
-                        text.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
-                    }
+                    text.Append("# ").Append(entry.Description.Description).Append('\n');
+                    text.Append(entry.Key).Append(" = ").Append(entry.GetSerializedValue()).Append("\n\n");
                 }
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(ConfigFilePath)));
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
             Save();
             SettingChanged?.Invoke(this, EventArgs.Empty);
@@ -276,7 +267,7 @@ namespace BepInEx.Configuration
                 SetValue(value);
                 if (!Equals(old, _value))
                 {
-                    ConfigFile.OnSettingChanged(this);
+                    ConfigFile.OnSettingChanged();
                 }
             }
         }

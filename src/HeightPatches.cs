@@ -32,7 +32,7 @@ namespace Dravirix
         /// <summary>
         /// Resolved once so Transpile can compare call operands against it by reference.
         /// </summary>
-        private static readonly MethodInfo GetterOverride = AccessTools.PropertyGetter(
+        private static readonly MethodInfo LocalPositionGetter = AccessTools.PropertyGetter(
             typeof(Transform),
             "localPosition");
 
@@ -42,10 +42,8 @@ namespace Dravirix
 
         public static void Apply(Harmony harmony)
         {
-            var getter = AccessTools.PropertyGetter(typeof(Transform), "localPosition");
-            var replacement = AccessTools.Method(typeof(HeightRig), "LocalPosition");
-            var t = AccessTools.Method(typeof(HeightPatches), "Transpile");
-            if (getter == null || replacement == null || t == null)
+            var transpileMethod = AccessTools.Method(typeof(HeightPatches), "Transpile");
+            if (LocalPositionGetter == null || Replacement == null || transpileMethod == null)
             {
                 QuickHeightAdjustment.Logger.LogWarning(
                     "height readers not patched: could not resolve Transform.localPosition.");
@@ -61,7 +59,7 @@ namespace Dravirix
                 AccessTools.Method(typeof(TacticalCardboardBox), "FVRUpdate"),
             };
 
-            var transpiler = new HarmonyMethod(t);
+            var transpiler = new HarmonyMethod(transpileMethod);
             int patched = 0;
 
             for (int i = 0; i < targets.Length; i++)
@@ -104,7 +102,7 @@ namespace Dravirix
                 if (instruction.opcode == OpCodes.Callvirt || instruction.opcode == OpCodes.Call)
                 {
                     var called = instruction.operand as MethodInfo;
-                    if (ReferenceEquals(called, GetterOverride))
+                    if (ReferenceEquals(called, LocalPositionGetter))
                     {
                         // The static replacement takes the Transform as its first argument, which
                         // is the instance already on the stack, and returns the same Vector3, so

@@ -32,12 +32,12 @@ namespace Dravirix
         private static FVRPlayerBody _body;
 
         /// <summary>
-        /// _node is the inserted offset node, _head the transform reparented under it, and
-        /// _headParent the parent it came from, which Detach uses to put it back.
+        /// _node is the inserted offset node, _eye the eye transform reparented under it, and
+        /// _eyeParent the parent it came from, which Detach uses to put it back.
         /// </summary>
         private static Transform _node;
-        private static Transform _head;
-        private static Transform _headParent;
+        private static Transform _eye;
+        private static Transform _eyeParent;
 
         // Each hand's SteamVR pose component and the origin it used to follow.
         // The tracking origin is what turns HMD position back into world height,
@@ -230,7 +230,7 @@ namespace Dravirix
             // The eye now hangs under the node, so its own localPosition no longer includes the
             // offset. Adding _current restores it: for example, 1.6 + 0.4 reads as 2.0. Both the
             // reparented eye and the body's Head count, because they may be different objects.
-            if (_node != null && (t == _head || (_body != null && t == _body.Head)))
+            if (_node != null && (t == _eye || (_body != null && t == _body.Head)))
             {
                 p.y += _current;
             }
@@ -242,15 +242,15 @@ namespace Dravirix
         {
             // This is taken before anything is cleared, so the debug line is written only when
             // something was restored.
-            bool wasApplied = _head != null || _node != null;
+            bool wasApplied = _eye != null || _node != null;
 
             try
             {
-                if (_head != null)
+                if (_eye != null)
                 {
                     // worldPositionStays false keeps the eye's local pose, so it goes back to the
                     // same place relative to its old parent.
-                    _head.SetParent(_headParent, false);
+                    _eye.SetParent(_eyeParent, false);
                 }
 
                 for (int i = 0; i < Poses.Count; i++)
@@ -290,8 +290,8 @@ namespace Dravirix
             // _body is left alone; Tick sets it itself after detaching.
             Poses.Clear();
             _node = null;
-            _head = null;
-            _headParent = null;
+            _eye = null;
+            _eyeParent = null;
             _current = 0f;
             _velocity = 0f;
             _blocked = false;
@@ -342,8 +342,8 @@ namespace Dravirix
                 _node.SetParent(root, false);
                 _node.localPosition = Vector3.zero;
 
-                _head = eye;
-                _headParent = eye.parent;
+                _eye = eye;
+                _eyeParent = eye.parent;
                 eye.SetParent(_node, false);
 
                 // Hands are positioned by SteamVR from their pose origin, so
@@ -380,7 +380,7 @@ namespace Dravirix
                     "height offset attached: root '{0}', eye '{1}' (parent was '{2}'), {3} hand pose(s) repointed.",
                     root.name,
                     eye.name,
-                    _headParent != null ? _headParent.name : "none",
+                    _eyeParent != null ? _eyeParent.name : "none",
                     Poses.Count));
 
                 if (_body.EyeCam != null && _body.EyeCam.transform != _body.Head)

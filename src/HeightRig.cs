@@ -443,7 +443,7 @@ namespace Dravirix
                 Vector3.up,
                 out hit,
                 rise + 0.02f,
-                (int)movement.LM_TeleCast,
+                movement.LM_TeleCast,
                 QueryTriggerInteraction.Ignore);
         }
     }

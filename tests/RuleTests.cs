@@ -72,7 +72,7 @@ public class RuleTests : PluginTest
 
         Assert.Equal(1.6f, first.EyeHeight, 3);
         Assert.Same(first.Body.transform, first.Eye.transform.parent);
-        Assert.Same(first.Body.transform, first.Movement.Hands[0].GetComponent<Valve.VR.SteamVR_Behaviour_Pose>().origin);
+        Assert.Same(first.Body.transform, Origin(0));
         Assert.Equal("Dravirix_HeightOffset", second.Eye.transform.parent.name);
 
         FistVR.GM.CurrentPlayerBody = null;
